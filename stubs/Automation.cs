@@ -189,7 +189,7 @@ namespace System.Windows.Automation
             List<AutomationElement> found = new List<AutomationElement>();
             foreach (XElement node in scope == TreeScope.Subtree ? Node.DescendantsAndSelf() : Node.Descendants())
             {
-                AutomationElement element = new AutomationElement(Path, node);
+                AutomationElement element = Wrap(node);
                 if (condition.Matches(element))
                 {
                     found.Add(element);
