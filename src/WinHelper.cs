@@ -1594,7 +1594,15 @@ internal static class WinHelper
         // This value is returned only if the worker never assigns a code.
         int code = 1;
         Thread thread = new Thread(delegate() {
-            code = OcrOnMta(path);
+            // A failed WinRT call throws on this thread, where nothing else would catch it.
+            try
+            {
+                code = OcrOnMta(path);
+            }
+            catch (Exception ex)
+            {
+                code = Fail(ex.GetType().Name + ": " + ex.Message);
+            }
         });
         thread.SetApartmentState(ApartmentState.MTA);
         thread.Start();
@@ -1636,13 +1644,19 @@ internal static class WinHelper
         Windows.Storage.Streams.IRandomAccessStream stream = AwaitOp(file.OpenAsync(FileAccessMode.Read));
         BitmapDecoder decoder = AwaitOp(BitmapDecoder.CreateAsync(stream));
         SoftwareBitmap bitmap = AwaitOp(decoder.GetSoftwareBitmapAsync());
+        // The decoded bitmap holds its own pixels, so the file is closed here.
+        stream.Dispose();
         // Any format other than Bgra8 or Gray8 is converted to Bgra8 before recognition.
         if (bitmap.BitmapPixelFormat != BitmapPixelFormat.Bgra8 && bitmap.BitmapPixelFormat != BitmapPixelFormat.Gray8)
         {
-            bitmap = SoftwareBitmap.Convert(bitmap, BitmapPixelFormat.Bgra8);
+            SoftwareBitmap decoded = bitmap;
+            bitmap = SoftwareBitmap.Convert(decoded, BitmapPixelFormat.Bgra8);
+            decoded.Dispose();
         }
         OcrResult result = AwaitOp(engine.RecognizeAsync(bitmap));
-        return WriteStdout(SerializeOcr(bitmap.PixelWidth, bitmap.PixelHeight, result));
+        string json = SerializeOcr(bitmap.PixelWidth, bitmap.PixelHeight, result);
+        bitmap.Dispose();
+        return WriteStdout(json);
     }
 
     private static string SerializeOcr(int w, int h, OcrResult result)

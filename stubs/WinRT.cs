@@ -134,7 +134,7 @@ namespace Windows.Foundation
 
 namespace Windows.Storage.Streams
 {
-    public interface IRandomAccessStream
+    public interface IRandomAccessStream : IDisposable
     {
     }
 
@@ -145,6 +145,11 @@ namespace Windows.Storage.Streams
         internal FileRandomAccessStream(Stream stream)
         {
             Stream = stream;
+        }
+
+        public void Dispose()
+        {
+            Stream.Dispose();
         }
     }
 }
@@ -221,11 +226,16 @@ namespace Windows.Graphics.Imaging
 
         public IAsyncOperation<SoftwareBitmap> GetSoftwareBitmapAsync()
         {
-            return new AsyncOperation<SoftwareBitmap>(delegate { return new SoftwareBitmap(image); });
+            // The copy is decoded in full, as WinRT's is, so a file that is no image fails here and the
+            // bitmap outlives the stream.
+            return new AsyncOperation<SoftwareBitmap>(delegate
+            {
+                return new SoftwareBitmap(image.Clone(new Rectangle(0, 0, image.Width, image.Height), image.PixelFormat));
+            });
         }
     }
 
-    public sealed class SoftwareBitmap
+    public sealed class SoftwareBitmap : IDisposable
     {
         internal readonly Bitmap Image;
 
@@ -246,6 +256,11 @@ namespace Windows.Graphics.Imaging
             {
                 return Image.PixelFormat == PixelFormat.Format32bppArgb ? BitmapPixelFormat.Bgra8 : BitmapPixelFormat.Unknown;
             }
+        }
+
+        public void Dispose()
+        {
+            Image.Dispose();
         }
 
         public static SoftwareBitmap Convert(SoftwareBitmap source, BitmapPixelFormat format)

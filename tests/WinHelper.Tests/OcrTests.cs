@@ -30,11 +30,14 @@ namespace WinHelper.Tests
         }
 
         [Fact]
-        public void OcrFailsForAMissingFile()
+        public void OcrFailsForAMissingOrUndecodableFile()
         {
             using (Desktop desktop = new Desktop())
             {
                 desktop.Fails("file not found", "ocr", Path.Combine(desktop.Folder, "missing.png"));
+                string text = Path.Combine(desktop.Folder, "text.png");
+                File.WriteAllText(text, "not an image");
+                desktop.Fails("InvalidOperationException: WinRT async failed: Error", "ocr", text);
             }
         }
     }
