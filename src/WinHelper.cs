@@ -225,14 +225,14 @@ internal static class WinHelper
             return WriteStdout("{\"ok\":true}");
         }
         uint fgPid;
-        uint threadCurrent = GetWindowThreadProcessId(fg, out fgPid);
-        uint threadCurrent2 = GetCurrentThreadId();
+        uint foregroundThread = GetWindowThreadProcessId(fg, out fgPid);
+        uint currentThread = GetCurrentThreadId();
         bool attached = false;
         // Input is attached only when a foreground thread exists and is not this thread. Attaching
         // a thread to itself fails.
-        if (threadCurrent != 0 && threadCurrent != threadCurrent2)
+        if (foregroundThread != 0 && foregroundThread != currentThread)
         {
-            attached = AttachThreadInput(threadCurrent2, threadCurrent, true);
+            attached = AttachThreadInput(currentThread, foregroundThread, true);
         }
         BringWindowToTop(hwnd);
         SetForegroundWindow(hwnd);
@@ -240,7 +240,7 @@ internal static class WinHelper
         // state.
         if (attached)
         {
-            AttachThreadInput(threadCurrent2, threadCurrent, false);
+            AttachThreadInput(currentThread, foregroundThread, false);
         }
         if (GetForegroundWindow() != hwnd)
         {
@@ -962,10 +962,10 @@ internal static class WinHelper
         {
             return;
         }
-        TreeNode abstractNode = DescribeElement(el, ref password);
-        if (abstractNode != null)
+        TreeNode node = DescribeElement(el, ref password);
+        if (node != null)
         {
-            nodes.Add(abstractNode);
+            nodes.Add(node);
         }
         AutomationElement child;
         try
@@ -1016,11 +1016,11 @@ internal static class WinHelper
                 // value stays "": a broken/unsupported provider pattern must
                 // not abort the tree.
             }
-            bool suppressed = false;
+            bool isPassword = false;
             object pw = el.GetCurrentPropertyValue(AutomationElement.IsPasswordProperty);
             if (pw is bool && (bool)pw)
             {
-                suppressed = true;
+                isPassword = true;
                 // This flag is raised for the whole snapshot if any node is a password field.
                 password = true;
             }
@@ -1039,7 +1039,7 @@ internal static class WinHelper
                 Value = value,
                 Focused = el.Current.HasKeyboardFocus,
                 Enabled = el.Current.IsEnabled,
-                Password = suppressed,
+                Password = isPassword,
                 Rid = rid,
                 X = (int)Math.Round(br.X),
                 Y = (int)Math.Round(br.Y),
@@ -1617,7 +1617,7 @@ internal static class WinHelper
     {
         using (ManualResetEvent evt = new ManualResetEvent(false))
         {
-            op.Completed = delegate(IAsyncOperation<T> param0, AsyncStatus param1) { evt.Set(); };
+            op.Completed = delegate(IAsyncOperation<T> operation, AsyncStatus status) { evt.Set(); };
             evt.WaitOne();
         }
         // Completion of the wait does not mean success. Errors and cancellations are turned into
