@@ -11,7 +11,6 @@ using Windows.Foundation;
 using Windows.Graphics.Imaging;
 using Windows.Media.Ocr;
 using Windows.Storage;
-using StorageFile = Windows.Storage.StorageFile;
 
 /// <summary>
 /// norbeTec Windows window/accessibility helper.
@@ -983,16 +982,14 @@ internal static class WinHelper
             {
                 return;
             }
-            AutomationElement next;
             try
             {
-                next = TreeWalker.ControlViewWalker.GetNextSibling(child);
+                child = TreeWalker.ControlViewWalker.GetNextSibling(child);
             }
             catch
             {
                 break;
             }
-            child = next;
         }
     }
 
